@@ -12,7 +12,8 @@ export LANG=C.UTF-8 MONO_IOMAP=all
 node=$(command -v node)
 work=$(mktemp -d)
 pids=()
-Xvfb -displayfd 9 -screen 0 1280x1024x24 9>"$work/display" 2>/dev/null & xvfb=$!
+# -noreset: a display that resets when its last client leaves refuses the next launcher for a moment.
+Xvfb -displayfd 9 -noreset -screen 0 1280x1024x24 9>"$work/display" 2>/dev/null & xvfb=$!
 trap 'kill "${pids[@]}" $xvfb 2>/dev/null; rm -rf "$work"' EXIT
 while [ ! -s "$work/display" ]; do sleep 0.1; done
 export DISPLAY=:$(cat "$work/display")
@@ -30,10 +31,9 @@ package() { # the launcher's folder as the package lays it out
   printf '{ "nodePath": "%s" }\n' "${1:-$node}" > "$app/config.json"
 }
 launch() { # runs $app's launcher for case $c, answers each dialog with Return; sets rc and dialog
-  TMPDIR=$c/tmp XDG_DATA_HOME=$c/data mono "$app/Launcher.exe" & local p=$! i w
+  TMPDIR=$c/tmp XDG_DATA_HOME=$c/data mono "$app/Launcher.exe" & local p=$! w end=$((SECONDS + 90))
   dialog=0
-  for i in $(seq 300); do
-    kill -0 $p 2>/dev/null || break
+  while kill -0 $p 2>/dev/null && [ $SECONDS -lt $end ]; do
     # xdotool's --name may miss CJK text, so every window's name is compared instead.
     for w in $(xdotool search --name . 2>/dev/null); do
       [ "$(xdotool getwindowname "$w" 2>/dev/null)" = 辣椒聊外挂 ] && dialog=1 && xdotool key --window "$w" Return 2>/dev/null
