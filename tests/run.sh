@@ -46,10 +46,10 @@ launch() { # runs $app's launcher for case $c, answers each dialog with Return; 
 }
 stop_panels() {
   kill "${pids[@]}" 2>/dev/null; pids=()
-  while port_open; do sleep 0.1; done
+  # Bounded, so a panel that no log line names fails the next case instead of hanging the run.
+  for i in $(seq 50); do port_open || break; sleep 0.1; done
 }
 logged() { grep -qF -- "$1" "$c/tmp/ljt-launcher.log"; }
-args() { grep -q -- "$1" "$c/data/browser-args"; }
 no_browser() { [ ! -e "$c/data/browser-args" ]; }
 
 passed=0 failed=0 problems=""
@@ -71,7 +71,7 @@ expect "node from config.json" logged "node=$node"
 expect "panel spawned" logged "panel spawned pid="
 expect "fresh link" grep -q '^http://127.0.0.1:18090/?token=' <<< "$link"
 expect "--app= the link" grep -qxF -- "--app=$link" "$c/data/browser-args"
-expect "profile argument" args '^--user-data-dir=.*LJTApp/browser-profile$'
+expect "profile argument" grep -q -- '^--user-data-dir=.*LJTApp/browser-profile$' "$c/data/browser-args"
 expect "profile folder" test -d "$c/data/LJTApp/browser-profile"
 expect "no dialog" test $dialog = 0
 expect "exit 0" test $rc = 0
