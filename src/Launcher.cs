@@ -223,13 +223,13 @@ class Launcher
             catch { }
         }
         // 4) 用户目录下 .dsh 运行时里的 Node（有的话）
-        string dsh = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
-        string dshNode = Path.Combine(dsh, ".dsh", "dsh-runtimes");
-        if (Directory.Exists(dshNode))
+        string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
+        string dshRuntimes = Path.Combine(home, ".dsh", "dsh-runtimes");
+        if (Directory.Exists(dshRuntimes))
         {
             try
             {
-                foreach (string d in Directory.GetDirectories(dshNode))
+                foreach (string d in Directory.GetDirectories(dshRuntimes))
                 {
                     string p = Path.Combine(d, "dependencies", "node", "bin", "node.exe");
                     if (File.Exists(p)) return p;
